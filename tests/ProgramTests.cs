@@ -209,6 +209,7 @@ namespace PrivoFen.Tests
 
                 var choose = Task.Run(() => App.Call("POST", "/change_folder"));
                 string second = DialogWindow(first);
+                // In the dialog's tree ZZ_YENI is the row below ZALNORIO_EVRAKLARI; then OK.
                 Xdotool("mousemove --window " + second + " 91 150 click 1");
                 Thread.Sleep(300);
                 Xdotool("mousemove --window " + second + " 175 296 click 1");
