@@ -151,8 +151,8 @@ namespace PrivoFen
             HttpListenerRequest req = ctx.Request;
             HttpListenerResponse res = ctx.Response;
 
-            // CORS başlıkları (Private Network Access destekli)
-            res.Headers.Add("Access-Control-Allow-Origin", "*");
+            // CORS başlıkları (Private Network Access destekli); yalnızca portal erişebilir
+            res.Headers.Add("Access-Control-Allow-Origin", "https://portal.example");
             res.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             res.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
             res.Headers.Add("Access-Control-Allow-Private-Network", "true");
@@ -175,7 +175,12 @@ namespace PrivoFen
 
             try
             {
-                if (path == "/ping")
+                // Portal dışındaki sitelerin (Origin göndermeyen img/link istekleri dahil) isteklerini reddet
+                if (req.Headers["Origin"] != "https://portal.example")
+                {
+                    res.StatusCode = 403;
+                }
+                else if (path == "/ping")
                 {
                     // Oturumu aktif tutar, heartbeat günceller ve bekçi sayacını baştan başlatır
                     Dictionary<string, object> ok = new Dictionary<string, object>() { { "ok", true } };

@@ -62,10 +62,12 @@ namespace PrivoFen.Tests
             lock (Output) return Output.FindAll(match);
         }
 
-        public static (int Status, string Body, WebHeaderCollection Headers) Call(string method, string path, string body = "")
+        // As the portal page calls the bridge: with its Origin, unless another (or none, for null) is given.
+        public static (int Status, string Body, WebHeaderCollection Headers) Call(string method, string path, string body = "", string origin = "https://portal.example")
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:49152" + path);
             req.Method = method;
+            if (origin != null) req.Headers["Origin"] = origin;
             if (method == "POST")
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(body);

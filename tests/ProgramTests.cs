@@ -101,12 +101,20 @@ namespace PrivoFen.Tests
                 Assert.Equal(200, ping.Status);
                 Assert.Equal("{\"ok\":true}", ping.Body);
 
-                var options = App.Call("OPTIONS", "/save");
+                var options = App.Call("OPTIONS", "/save", origin: "https://baska.example");
                 Assert.Equal(204, options.Status);
-                Assert.Equal("*", options.Headers["Access-Control-Allow-Origin"]);
+                Assert.Equal("https://portal.example", options.Headers["Access-Control-Allow-Origin"]);
                 Assert.Equal("true", options.Headers["Access-Control-Allow-Private-Network"]);
 
                 Assert.Equal(404, App.Call("GET", "/yok").Status);
+
+                // Another site's page, by fetch (its Origin) or by a link or image (no Origin), is refused.
+                string body = Ser.Serialize(new { folder_name = "Yabanci", files = new object[] { new { name = "a.txt", b64 = B64("bir") } } });
+                Assert.Equal(403, App.Call("POST", "/save", body, "https://baska.example").Status);
+                Assert.Equal(403, App.Call("GET", "/open", origin: null).Status);
+                Assert.False(Directory.Exists(Path.Combine(app.Archive, "Yabanci")));
+                Thread.Sleep(500);
+                Assert.Empty(app.Lines(l => l.StartsWith("explorer.exe ")));
             }
         }
 
